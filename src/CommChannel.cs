@@ -75,7 +75,7 @@ namespace EcOnPc
 			}
 			// Only the first boundary is split, and the first command keeps its zero:
 			// "<a/>\0<b/>\0" returns "<a/>\0" and queues "<b/>\0".
-			int index = cmdInXml.IndexOf(">\0<");
+			int index = cmdInXml.IndexOf(">\0<", StringComparison.Ordinal);
 			if(index < 0)
 				return cmdInXml;
 			// multiple request found

@@ -342,7 +342,7 @@ namespace EcOnPc
 		float mXright;
 		float mZoom;
 		PointF mCenter;
-		OutlinePoint[] mOutlineArray;
+		OutlinePoint[] mOutlineArray = new OutlinePoint[mNbOfPt];
 
 		#region Properties
 		/// <summary>
@@ -750,6 +750,7 @@ namespace EcOnPc
 		public int RealLayerStartIndex
 		{
 			get { return mRealLayerStartIndex; }
+			set { mRealLayerStartIndex = value; }
 		}
 		#endregion
 

@@ -1,0 +1,517 @@
+using System;
+using System.Collections.Specialized;
+using System.Configuration;
+using System.IO;
+using System.Net.Sockets;
+using System.Security;
+using System.Threading;
+using System.Windows.Forms;
+using OptimaCommands;
+
+namespace EcOnPc
+{
+	/// <summary>
+	/// The program's start and its main window: connects to the embroidery software (the GUI) over
+	/// TCP and answers its requests, connects the machine and forwards its events.
+	/// </summary>
+	public class MainScreen : System.Windows.Forms.Form
+	{
+		const string kRegistryLocation = @"Software\EcOnPc\EmbroideryLocation";
+
+		static DirectoryInfo mWorkingFolder = ReadWorkingFolder();
+		static SpeedCurve mSpeedCurve = new SpeedCurve(mWorkingFolder.FullName);
+
+		public Logger m_Logger;
+		private HoopManager mHoopManager;
+		private PositionManager mPositionManager;
+		private EmbroideryLocation mEmbroideryLocation;
+		private ExpDesignCollection mDesignList = new ExpDesignCollection();
+		private int mActiveDesign = -1;
+		private FirmDownCtrl mFirmDownCtrl;
+		private CommChannel mCommChannel;
+		private AutoResetEvent mEventSignal = new AutoResetEvent(false);
+
+		private string mGuiHost;
+		private int mGuiPort;
+		private string mSerialPort;
+		private bool mDemo;
+		private bool mLog;
+
+		private OM1CommCtrl om1CommCtrl;
+		private DesignAttributes designAttributes;
+
+		#region properties
+
+		public static DirectoryInfo WorkingFolder
+		{
+			get { return mWorkingFolder; }
+		}
+
+		/// <summary>
+		/// the speed curve, loaded at start
+		/// </summary>
+		public static SpeedCurve SpeedCurve
+		{
+			get { return mSpeedCurve; }
+		}
+
+		public HoopManager HoopManager
+		{
+			get { return mHoopManager; }
+		}
+
+		private ExpDesign ActiveDesign
+		{
+			get { return mActiveDesign < 0 ? null : mDesignList[mActiveDesign]; }
+		}
+
+		#endregion
+
+		[STAThread]
+		static void Main()
+		{
+			Application.Run(new MainScreen());
+		}
+
+		public MainScreen()
+		{
+			InitializeComponent();
+
+			NameValueCollection settings = ConfigurationManager.AppSettings;
+			mGuiHost = settings["GuiHost"];
+			mGuiPort = int.Parse(settings["GuiPort"]);
+			mSerialPort = settings["SerialPort"];
+			mDemo = bool.Parse(settings["Demo"]);
+			mLog = bool.Parse(settings["Log"]);
+
+			Logger.SetLoggerPath(WorkingFolder.FullName);
+			m_Logger = new Logger("LogEcOnPc");
+			m_Logger.EnableLog = mLog;
+			// EmbroideryLocation opens this key and throws when it is missing
+			Microsoft.Win32.Registry.CurrentUser.CreateSubKey(kRegistryLocation).Close();
+
+			mHoopManager = new HoopManager();
+			mPositionManager = new PositionManager(this);
+			mSpeedCurve.LoadSpeedCurveInformation();
+			mEmbroideryLocation = new EmbroideryLocation(kRegistryLocation);
+			om1CommCtrl.Demo = mDemo;
+			mFirmDownCtrl = new FirmDownCtrl(mDemo);
+		}
+
+		private void InitializeComponent()
+		{
+			this.om1CommCtrl = new OM1CommCtrl();
+			this.designAttributes = new DesignAttributes();
+			this.SuspendLayout();
+			this.om1CommCtrl.Location = new System.Drawing.Point(232, 0);
+			this.om1CommCtrl.OM1Command += new System.EventHandler(this.om1CommCtrl_OM1Command);
+			this.designAttributes.Location = new System.Drawing.Point(0, 0);
+			this.ClientSize = new System.Drawing.Size(440, 208);
+			this.Controls.Add(this.designAttributes);
+			this.Controls.Add(this.om1CommCtrl);
+			this.Name = "MainScreen";
+			this.Text = "EcOnPc";
+			this.ResumeLayout(false);
+		}
+
+		private static DirectoryInfo ReadWorkingFolder()
+		{
+			string folder = ConfigurationManager.AppSettings["WorkingFolder"];
+			if (String.IsNullOrEmpty(folder))
+			{
+				folder = AppDomain.CurrentDomain.BaseDirectory;
+			}
+			return new DirectoryInfo(folder);
+		}
+
+		protected override void OnLoad(EventArgs e)
+		{
+			base.OnLoad(e);
+			try
+			{
+				mCommChannel = new CommChannel(new TcpClient(mGuiHost, mGuiPort));
+			}
+			catch (SocketException ex)
+			{
+				m_Logger.WriteException("no GUI at " + mGuiHost + ":" + mGuiPort, ex);
+				Console.Error.WriteLine("EcOnPc: no GUI listens at " + mGuiHost + ":" + mGuiPort);
+				om1CommCtrl.Stop();
+				Close();
+				return;
+			}
+			mCommChannel.mLogCommChannel.EnableLog = mLog;
+			StartThread(new ThreadStart(ForwardEvents));
+			StartThread(new ThreadStart(ConnectMachine));
+			StartThread(new ThreadStart(AnswerRequests));
+		}
+
+		private static void StartThread(ThreadStart start)
+		{
+			Thread thread = new Thread(start);
+			thread.IsBackground = true;
+			thread.Start();
+		}
+
+		#region machine
+
+		/// <summary>
+		/// Firmware download, port, NM and SRM alive, versions, NM and SRM to OM1 mode.
+		/// </summary>
+		private void ConnectMachine()
+		{
+			om1CommCtrl.ConnectionStatus = TConnectionStatus.FirmDownRunning;
+			mFirmDownCtrl.DoFirmDown();
+			om1CommCtrl.ConnectionStatus = TConnectionStatus.FirmDownDone;
+			if (om1CommCtrl.OM1Open(mSerialPort) && om1CommCtrl.OM1OptimaAlive() && om1CommCtrl.OM1EmbroideryFrameAlive()
+				&& om1CommCtrl.OM1LoadVersionNM() && om1CommCtrl.OM1LoadVersionSRM()
+				&& om1CommCtrl.OM1SetNMtoOM1Mode() && om1CommCtrl.OM1SetSRMtoOM1Mode())
+			{
+				m_Logger.WriteLogLine("machine connected");
+			}
+			else
+			{
+				m_Logger.WriteError("machine not connected at " + mSerialPort, 0);
+			}
+		}
+
+		private void om1CommCtrl_OM1Command(object sender, EventArgs e)
+		{
+			mEventSignal.Set();
+		}
+
+		/// <summary>
+		/// Sends each machine event to the GUI, on a thread of its own so that no sender waits.
+		/// </summary>
+		private void ForwardEvents()
+		{
+			for (;;)
+			{
+				mEventSignal.WaitOne();
+				int dat1 = 0;
+				int dat2 = 0;
+				TOptimaCmdId id;
+				while ((id = om1CommCtrl.GetNextOptimaEvent(ref dat1, ref dat2)) != TOptimaCmdId.ocnNotSet)
+				{
+					HandleOptimaEvent(id, dat1, dat2);
+				}
+			}
+		}
+
+		private void HandleOptimaEvent(TOptimaCmdId id, int dat1, int dat2)
+		{
+			string name = id.ToString().Substring(3);
+			int value = dat1;
+			if (id == TOptimaCmdId.ocnPCException)
+			{
+				name = ((TPcExceptionType)dat1).ToString().Substring(2);
+				value = dat2;
+			}
+			SendEvent(Char.ToLower(name[0]) + name.Substring(1), value.ToString());
+		}
+
+		private void SendEvent(string name, string value)
+		{
+			mCommChannel.PutToChannelAsync("<Event source=\"EmbroideryModul\" exception=\"" + name + "\" value=\"" + value + "\"/>");
+		}
+
+		#endregion
+
+		#region GUI requests
+
+		/// <summary>
+		/// Answers each request until the GUI closes the connection, then ends the program.
+		/// </summary>
+		private void AnswerRequests()
+		{
+			try
+			{
+				string request;
+				while ((request = mCommChannel.WaitForChannelInput()).Length > 0)
+				{
+					mCommChannel.PutToChannel(HandleRequest(request.TrimEnd('\0')));
+				}
+			}
+			catch (IOException ex)
+			{
+				m_Logger.WriteException("GUI connection", ex);
+			}
+			EndProgram();
+		}
+
+		private string HandleRequest(string request)
+		{
+			GuiRequestXmlWrapper reader = new GuiRequestXmlWrapper(request);
+			string name = "GUICommand";
+			try
+			{
+				name = reader.ExtractItem("GUICommand");
+				switch (name)
+				{
+					case "GetConnectionStatus":
+						return GuiRequestXmlWrapper.CreateReplyGetConectionStatus(om1CommCtrl.ConnectionStatus, FirmDownCtrl.Progress);
+					case "GetEmbroideryModulStatus":
+						om1CommCtrl.OM1UpdateStatus();
+						return GuiRequestXmlWrapper.CreateReplyGetEmbroideryModulStatus(om1CommCtrl.ComToEsOKEx(),
+							om1CommCtrl.OM1GetCalibrated(), om1CommCtrl.OM1GetHoopCode(), om1CommCtrl.OM1GetFreeArmMode(),
+							om1CommCtrl.OM1GetFeedDogStatus(), om1CommCtrl.OM1GetNeedlePosition(), om1CommCtrl.OM1GetPresserFootStatus());
+					case "GetSewingMachineStatus":
+						om1CommCtrl.OM1UpdateStatus();
+						return GuiRequestXmlWrapper.CreateReplyGetSewingMachineStatus(om1CommCtrl.ComToEsOKEx(),
+							om1CommCtrl.OM1GetFeedDogStatus(), om1CommCtrl.OM1GetNeedlePosition(), om1CommCtrl.OM1GetPresserFootStatus());
+					case "GetImpressum":
+						return GuiRequestXmlWrapper.CreateImpressumInXml(om1CommCtrl.VersionNM, om1CommCtrl.VersionEM, Application.ProductVersion);
+					case "LoadDesign":
+						return LoadDesign(reader.ExtractItem("file"));
+					case "GetDesignList":
+						if (ActiveDesign == null)
+							return ExpToXml.CreateEmptyDesignListInXml();
+						return ExpToXml.CreateDesignListInXml(mDesignList, mActiveDesign);
+					case "GetDesign":
+						if (ActiveDesign == null)
+							return ExpToXml.CreateEmptyDesignListInXml();
+						return ExpToXml.CreateDesignInXmlFast(ActiveDesign);
+					case "GetRecommendedHoop":
+						return GetRecommendedHoop(name);
+					case "GetHoopInformation":
+						return mHoopManager.CreateHoopInformationInXml(reader.ExtractItem("hoopCode"));
+					case "GetHoopOutline":
+						return mHoopManager.CreateHoopOutlineInXml(reader.ExtractItem("hoopCode"));
+					case "Calibrate":
+						return CreateHoopStatusInXml(PerformCalibration(), ParseEnum<ExpectedFootState>(reader.ExtractItem("expectedFootState")));
+					case "GetCurrentHoopCode":
+						return CreateHoopStatusInXml(LoadCurrentHoopCode(), ParseEnum<ExpectedFootState>(reader.ExtractItem("expectedFootState")));
+					case "SetHoopPosition":
+					{
+						int x = System.Xml.XmlConvert.ToInt32(reader.ExtractItem("xPos"));
+						int y = System.Xml.XmlConvert.ToInt32(reader.ExtractItem("yPos"));
+						bool properMove = SetHoopPosition(x, y, System.Xml.XmlConvert.ToBoolean(reader.ExtractItem("relative")));
+						return HoopManager.CreateHoopPositionInXml(mHoopManager.GetHoopCodeOfAttachedHoop(), mHoopManager.AttachedHoop.CurrentPosition, properMove);
+					}
+					case "GetGaugeOffset":
+						return CreateGaugeOffsetInXml(name, true);
+					case "SetGaugeOffset":
+					{
+						sbyte x = System.Xml.XmlConvert.ToSByte(reader.ExtractItem("xPos"));
+						sbyte y = System.Xml.XmlConvert.ToSByte(reader.ExtractItem("yPos"));
+						return CreateGaugeOffsetInXml(name, om1CommCtrl.OM1SetSRMKorrValues(x, y) && om1CommCtrl.OM1GaugeCenterOfHoop(x, y));
+					}
+					case "SetUpperThreadSupervision":
+						om1CommCtrl.OM1SetUpperThreadSupervision(ParseEnum<TNoThreadSewing>(reader.ExtractItem("value")));
+						return CreateReply(name, true);
+					case "Set8StitchStop":
+						om1CommCtrl.OM1Set8StitchStop(ParseEnum<T8StitchStop>(reader.ExtractItem("value")));
+						return CreateReply(name, true);
+					case "SetSingleColor":
+						om1CommCtrl.OM1SetSingleColor(ParseEnum<TSingleColor>(reader.ExtractItem("value")));
+						return CreateReply(name, true);
+					case "StartStop":
+						om1CommCtrl.OM1StartStopPressed();
+						return CreateReply(name, true);
+					case "ReleaseComm":
+						om1CommCtrl.OM1CloseAndSetHandsOffFlag();
+						return CreateReply(name, true);
+					case "EnableComm":
+						om1CommCtrl.OM1EnableComm();
+						return CreateReply(name, om1CommCtrl.OM1Open(mSerialPort));
+					case "SetDemoState":
+						return CreateReply(name, SetDemoState(reader));
+					default:
+						return CreateReply(name, "ERROR, unknown command");
+				}
+			}
+			catch (Exception ex)
+			{
+				m_Logger.WriteException(name, ex);
+				return CreateReply(name, "ERROR, " + ex.Message);
+			}
+		}
+
+		private static string CreateReply(string name, bool value)
+		{
+			return CreateReply(name, value ? "true" : "false");
+		}
+
+		private static string CreateReply(string name, string value)
+		{
+			return "<" + name + " value=\"" + SecurityElement.Escape(value) + "\"/>";
+		}
+
+		private static T ParseEnum<T>(string value)
+		{
+			return (T)Enum.Parse(typeof(T), value);
+		}
+
+		private string LoadDesign(string file)
+		{
+			ExpDesign design = new ExpDesign(file);
+			int index = mDesignList.Contains(design.DesignInfo.FileName);
+			if (index < 0)
+			{
+				index = mDesignList.Add(design);
+			}
+			else
+			{
+				mDesignList[index] = design;
+			}
+			mActiveDesign = index;
+			BeginInvoke(new MethodInvoker(delegate { designAttributes.SetValue(design.DesignInfo); }));
+			return ExpToXml.CreateDesignListInXml(mDesignList, mActiveDesign);
+		}
+
+		/// <summary>
+		/// the smallest hoop that the active design fits into
+		/// </summary>
+		private string GetRecommendedHoop(string name)
+		{
+			THoopCode[] codes = { THoopCode.hcSmallHoop, THoopCode.hcMiddleHoop, THoopCode.hcLargeHoop };
+			if (ActiveDesign != null)
+			{
+				foreach (THoopCode code in codes)
+				{
+					Hoop hoop = mHoopManager.GetHoop(code);
+					if (PositionManager.DoesDesignFitIntoHoop(ActiveDesign, hoop, new Coordinate(0, 0)))
+					{
+						return ExpToXml.CreateRecommendedHoopInfoInXml(code, hoop.HoopName);
+					}
+				}
+			}
+			return CreateReply(name, false);
+		}
+
+		private string CreateHoopStatusInXml(bool hoopLoaded, ExpectedFootState expectedFootState)
+		{
+			THoopCode code = hoopLoaded ? mHoopManager.GetHoopCodeOfAttachedHoop() : om1CommCtrl.OM1GetHoopCode();
+			return HoopManager.CreateHoopStatusInXml(code, mHoopManager.AttachedHoop.CurrentPosition, om1CommCtrl.OM1HoopChangePossible,
+				om1CommCtrl.OM1GetFeedDogStatus(), om1CommCtrl.OM1GetNeedlePosition(), om1CommCtrl.OM1GetPresserFootStatus(), expectedFootState);
+		}
+
+		private string CreateGaugeOffsetInXml(string name, bool success)
+		{
+			Coordinate offset;
+			success = om1CommCtrl.OM1GetSRMKorrValues(out offset) && success;
+			return "<" + name + " value=\"" + (success ? "true" : "false") + "\" xPos=\"" + offset.X + "\" yPos=\"" + offset.Y + "\"/>";
+		}
+
+		/// <summary>
+		/// Sets the demo machine's switches, hoop and button; each value may be left empty.
+		/// </summary>
+		private bool SetDemoState(GuiRequestXmlWrapper reader)
+		{
+			if (!om1CommCtrl.Demo)
+			{
+				return false;
+			}
+			string value = reader.ExtractItem("presserFoot");
+			if (value.Length > 0)
+				om1CommCtrl.OM1SetPresserFootStatus(ParseEnum<TFootState>(value));
+			value = reader.ExtractItem("feedDog");
+			if (value.Length > 0)
+				om1CommCtrl.OM1SetFeedDogStatus(ParseEnum<TTransporterState>(value));
+			value = reader.ExtractItem("needle");
+			if (value.Length > 0)
+				om1CommCtrl.OM1SetNeedlePosition(ParseEnum<TNeedlePosition>(value));
+			value = reader.ExtractItem("freeArm");
+			if (value.Length > 0)
+				om1CommCtrl.OM1SetFreeArmMode(ParseEnum<TFreiarmCode>(value));
+			value = reader.ExtractItem("hoopCode");
+			if (value.Length > 0)
+				om1CommCtrl.OM1SetHoopCode(ParseEnum<THoopCode>(value));
+			value = reader.ExtractItem("button");
+			string after8Stitches = reader.ExtractItem("after8Stitches");
+			if (value.Length > 0)
+				om1CommCtrl.OM1QrButtonPressed(ParseEnum<TOptimaCmdId>(value), after8Stitches == "true");
+			return true;
+		}
+
+		#endregion
+
+		#region hoop
+
+		/// <summary>
+		/// Moves the hoop to a position inside the attached hoop's area, relative in steps of at most
+		/// 127; true when the position read back is the one asked for.
+		/// </summary>
+		public bool SetHoopPosition(int x, int y, bool relative)
+		{
+			Hoop hoop = mHoopManager.AttachedHoop;
+			Coordinate target = new Coordinate(x, y);
+			if (relative)
+			{
+				target = hoop.CurrentPosition + target;
+			}
+			if (!PositionManager.DoesPointFitIntoHoop(hoop, target))
+			{
+				return false;
+			}
+			Coordinate offset = hoop.SetHoopPos(x, y, relative);
+			bool moved = true;
+			if (relative)
+			{
+				// the machine's axes run opposite to the hoop's
+				Coordinate[] steps;
+				int n = (new Coordinate(0, 0) - offset).BreakdownTo127Steps(out steps);
+				for (int i = 0; i < n && moved; i++)
+				{
+					moved = om1CommCtrl.OM1MoveSRMHoopShort((sbyte)steps[i].X, (sbyte)steps[i].Y);
+				}
+			}
+			else
+			{
+				// the translation between hoop and machine coordinates is its own inverse
+				Coordinate absolute = hoop.TranslateAbsoluteToCenterHoopCoordinate(target);
+				moved = om1CommCtrl.OM1MoveSRMHoop((short)absolute.X, (short)absolute.Y);
+			}
+			Coordinate position;
+			return om1CommCtrl.OM1GetHoopPositionAbsolute(out position) && hoop.SetCurrentPositionAbsolute(position, false) && moved;
+		}
+
+		/// <summary>
+		/// Calibrates the embroidery module, takes the hoop it reports and where it stands.
+		/// </summary>
+		public bool PerformCalibration()
+		{
+			if (!om1CommCtrl.OM1PreconditionForCalibration() || !om1CommCtrl.OM1SRMCalibrate() || !LoadCurrentHoopCode())
+			{
+				return false;
+			}
+			Coordinate position;
+			return om1CommCtrl.OM1GetHoopPositionAbsolute(out position) && mHoopManager.AttachedHoop.SetCurrentPositionAbsolute(position, true);
+		}
+
+		/// <summary>
+		/// Lets the hoop manager know the hoop the machine reports; false when it is no hoop.
+		/// </summary>
+		public bool LoadCurrentHoopCode()
+		{
+			if (!om1CommCtrl.OM1UpdateStatus())
+			{
+				return false;
+			}
+			THoopCode code = om1CommCtrl.OM1GetHoopCode();
+			TFreiarmCode freeArm = om1CommCtrl.OM1GetFreeArmMode();
+			// outside the free arm mode no hoop holds hcUndef
+			if (code != THoopCode.hcUndef || freeArm == TFreiarmCode.mcFreiarm)
+			{
+				mHoopManager.SetAttachedHoop(code, freeArm);
+			}
+			return mHoopManager.GetHoop(code) != null;
+		}
+
+		#endregion
+
+		/// <summary>
+		/// The GUI has gone: the machine back to its manual mode, the port closed, the program ends.
+		/// </summary>
+		private void EndProgram()
+		{
+			mCommChannel.DisableEvents = true;
+			om1CommCtrl.OM1ClrSRMtoOM1Mode();
+			om1CommCtrl.OM1ClrNMtoOM1Mode();
+			om1CommCtrl.OM1NMTransmitOn();
+			om1CommCtrl.OM1Close();
+			om1CommCtrl.Stop();
+			mCommChannel.Close();
+			BeginInvoke(new MethodInvoker(Close));
+		}
+	}
+}
