@@ -27,6 +27,9 @@ namespace EcOnPc
 		private EmbroideryLocation mEmbroideryLocation;
 		private ExpDesignCollection mDesignList = new ExpDesignCollection();
 		private int mActiveDesign = -1;
+		// the design being embroidered, and the stitch of it where this run started
+		private ExpDesign mEmbroideryDesign;
+		private int mRunStart;
 		private FirmDownCtrl mFirmDownCtrl;
 		private CommChannel mCommChannel;
 		private AutoResetEvent mEventSignal = new AutoResetEvent(false);
@@ -201,12 +204,61 @@ namespace EcOnPc
 		{
 			string name = id.ToString().Substring(3);
 			int value = dat1;
+			if (id == TOptimaCmdId.ocnGetExpFragment)
+			{
+				SendExpFragment(dat1, dat2);
+				return;
+			}
+			if (id == TOptimaCmdId.ocnEmbroideryFinished)
+			{
+				om1CommCtrl.OM1StopSRM();
+				ReadHoopPosition(false);
+			}
 			if (id == TOptimaCmdId.ocnPCException)
 			{
-				name = ((TPcExceptionType)dat1).ToString().Substring(2);
+				TPcExceptionType exception = (TPcExceptionType)dat1;
+				if (exception == TPcExceptionType.exEmbroideryProgress && mEmbroideryDesign != null)
+				{
+					SendProgress(mEmbroideryDesign);
+					return;
+				}
+				name = exception.ToString().Substring(2);
 				value = dat2;
 			}
 			SendEvent(Char.ToLower(name[0]) + name.Substring(1), value.ToString());
+		}
+
+		/// <summary>
+		/// The module asks for a fragment of a colour layer: up to 2000 elements from packet x 2000
+		/// on, each with its speed.
+		/// </summary>
+		private void SendExpFragment(int colorIndex, int packet)
+		{
+			ExpFragment[] layer = mEmbroideryDesign.ExpColorLayerList[colorIndex].ColorLayer;
+			int first = packet * ExpFragmentBuffer.kMaxElements;
+			int elements = Math.Max(0, Math.Min(ExpFragmentBuffer.kMaxElements, layer.Length - first));
+			ExpFragmentBuffer buffer = new ExpFragmentBuffer();
+			buffer.expFragment = new ExpFragment[ExpFragmentBuffer.kMaxElements];
+			for (int i = 0; i < elements; i++)
+			{
+				buffer.expFragment[i] = layer[first + i];
+				buffer.expFragment[i].RPM = mSpeedCurve.GetSpeed(layer[first + i].deltaX, layer[first + i].deltaY, layer[first + i].code);
+			}
+			om1CommCtrl.SendExpFragment(buffer, elements, colorIndex, packet);
+		}
+
+		/// <summary>
+		/// The machine's stitch counter sets the design's progress, which goes out with the hoop
+		/// position and is kept as the embroidery location.
+		/// </summary>
+		private void SendProgress(ExpDesign design)
+		{
+			design.SetProgress(mRunStart + om1CommCtrl.ProgressCounter);
+			Coordinate position = new Coordinate(PositionManager.DesignOffsetFromHoopCenter);
+			design.CalculatePositionOfCurrentStitch(position, false);
+			mEmbroideryLocation.StoreProgress(design.NbOfStitchesOfCurrentColor - design.RemainingNbOfStitchesOfCurrentColor, design.ProgressColorIdx);
+			mCommChannel.PutToChannelAsync("<Event source=\"EmbroideryModul\" exception=\"embroideryProgress\" "
+				+ ExpToXml.GetProgressInXml(design, position) + "\"/>");
 		}
 
 		private void SendEvent(string name, string value)
@@ -315,6 +367,20 @@ namespace EcOnPc
 						return CreateReply(name, om1CommCtrl.OM1Open(mSerialPort));
 					case "SetDemoState":
 						return CreateReply(name, SetDemoState(reader));
+					case "StartEmbroidery":
+					{
+						uint colorIndex = System.Xml.XmlConvert.ToUInt32(reader.ExtractItem("colorIndex"));
+						int stitchIndex = System.Xml.XmlConvert.ToInt32(reader.ExtractItem("stitchIndex"));
+						int x = System.Xml.XmlConvert.ToInt32(reader.ExtractItem("xPos"));
+						int y = System.Xml.XmlConvert.ToInt32(reader.ExtractItem("yPos"));
+						return CreateReply(name, StartEmbroidery(colorIndex, stitchIndex, x, y));
+					}
+					case "StopEmbroidery":
+						return CreateReply(name, StopEmbroidery());
+					case "GetEmbroideryLocation":
+						if (ActiveDesign != null && mEmbroideryLocation.ValidEmbroideryLocation(ActiveDesign))
+							return mEmbroideryLocation.CreateEmbroideryLocationInXml(ActiveDesign);
+						return CreateReply(name, false);
 					default:
 						return CreateReply(name, "ERROR, unknown command");
 				}
@@ -425,6 +491,59 @@ namespace EcOnPc
 
 		#endregion
 
+		#region embroidery
+
+		/// <summary>
+		/// Starts the active design at a colour and PC stitch, its centre at a position of the
+		/// attached hoop; false when the machine or the hoop is not ready or the design does not fit.
+		/// </summary>
+		private bool StartEmbroidery(uint colorIndex, int pcStitchIndex, int x, int y)
+		{
+			ExpDesign design = ActiveDesign;
+			if (design == null || !om1CommCtrl.OM1PreconditionForEmbroidering() || !om1CommCtrl.OM1PreconditionForHoopCheck(false, true)
+				|| !om1CommCtrl.OM1SRMVerifyHoop() || !LoadCurrentHoopCode())
+			{
+				return false;
+			}
+			Hoop hoop = mHoopManager.AttachedHoop;
+			PositionManager.DesignOffsetFromHoopCenter = new Coordinate(x, y);
+			if (!PositionManager.DoesDesignFitIntoHoop(design, hoop, PositionManager.DesignOffsetFromHoopCenter))
+			{
+				return false;
+			}
+			// a PC stitch starts after the last machine stitch of the PC stitch before it
+			ExpColorLayer layer = design.ExpColorLayerList[(int)colorIndex];
+			uint stitchIndex = pcStitchIndex == 0 ? 0 : (uint)(layer.PcColorLayer[pcStitchIndex - 1].idxToSource + 1);
+			PositionManager.SetStartStitch(colorIndex, stitchIndex);
+			mEmbroideryLocation.StoreSignatureAndPosition(design, x, y, hoop.HoopCode);
+			mEmbroideryDesign = design;
+			mRunStart = layer.RealLayerStartIndex + (int)stitchIndex;
+			design.SetProgress(mRunStart);
+			Coordinate start = new Coordinate(x, y);
+			design.CalculatePositionOfCurrentStitch(start, false);
+			return SetHoopPosition(start.X, start.Y, false) && om1CommCtrl.OM1SetSRMtoOM1Mode()
+				&& om1CommCtrl.OM1SendExpLength((int)design.NbOfStitches - mRunStart) && om1CommCtrl.OM1SendExpColorInfo(design.ExpColorLayerList.Count)
+				&& om1CommCtrl.OM1SetSRMColorIdx(colorIndex) && om1CommCtrl.OM1SetSRMStitchIdx(stitchIndex) && om1CommCtrl.OM1StartSRM();
+		}
+
+		/// <summary>
+		/// Stops the module and keeps where it stopped as the embroidery location.
+		/// </summary>
+		private bool StopEmbroidery()
+		{
+			bool stopped = om1CommCtrl.OM1StopSRM();
+			uint colorIndex = 0;
+			uint stitchIndex = 0;
+			if (om1CommCtrl.OM1GetSRMColorAndStitchIndex(ref colorIndex, ref stitchIndex))
+			{
+				mEmbroideryLocation.StoreProgress(stitchIndex, colorIndex);
+			}
+			ReadHoopPosition(false);
+			return stopped;
+		}
+
+		#endregion
+
 		#region hoop
 
 		/// <summary>
@@ -461,8 +580,7 @@ namespace EcOnPc
 				Coordinate absolute = hoop.TranslateAbsoluteToCenterHoopCoordinate(target);
 				moved = om1CommCtrl.OM1MoveSRMHoop((short)absolute.X, (short)absolute.Y);
 			}
-			Coordinate position;
-			return om1CommCtrl.OM1GetHoopPositionAbsolute(out position) && hoop.SetCurrentPositionAbsolute(position, false) && moved;
+			return ReadHoopPosition(false) && moved;
 		}
 
 		/// <summary>
@@ -474,8 +592,17 @@ namespace EcOnPc
 			{
 				return false;
 			}
+			return ReadHoopPosition(true);
+		}
+
+		/// <summary>
+		/// Takes the position the machine reports for the attached hoop; true when it is the one the
+		/// hoop expected.
+		/// </summary>
+		private bool ReadHoopPosition(bool setBackupPosition)
+		{
 			Coordinate position;
-			return om1CommCtrl.OM1GetHoopPositionAbsolute(out position) && mHoopManager.AttachedHoop.SetCurrentPositionAbsolute(position, true);
+			return om1CommCtrl.OM1GetHoopPositionAbsolute(out position) && mHoopManager.AttachedHoop.SetCurrentPositionAbsolute(position, setBackupPosition);
 		}
 
 		/// <summary>

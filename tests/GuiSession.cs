@@ -43,6 +43,17 @@ namespace EcOnPc.Tests
 		}
 
 		/// <summary>
+		/// A request with its parameters, given as name and value in turn.
+		/// </summary>
+		public static string Command(string name, params string[] parameters)
+		{
+			string request = "<GUICommand name=\"" + name + "\">";
+			for (int i = 0; i < parameters.Length; i += 2)
+				request += "<" + parameters[i] + " value=\"" + parameters[i + 1] + "\"/>";
+			return request + "</GUICommand>";
+		}
+
+		/// <summary>
 		/// Sends a request; the reply is the next message that is no event.
 		/// </summary>
 		public XmlElement Request(string request)

@@ -1,5 +1,6 @@
 using System.Xml;
 using Xunit;
+using static EcOnPc.Tests.GuiSession;
 
 namespace EcOnPc.Tests
 {
@@ -8,14 +9,6 @@ namespace EcOnPc.Tests
 	/// </summary>
 	public class MainScreenTests
 	{
-		static string Command(string name, params string[] parameters)
-		{
-			string request = "<GUICommand name=\"" + name + "\">";
-			for (int i = 0; i < parameters.Length; i += 2)
-				request += "<" + parameters[i] + " value=\"" + parameters[i + 1] + "\"/>";
-			return request + "</GUICommand>";
-		}
-
 		[Fact]
 		public void EachRequestIsAnsweredFromTheProgramsOwnClasses()
 		{
