@@ -30,6 +30,7 @@ namespace EcOnPc
 		// the design being embroidered, and the stitch of it where this run started
 		private ExpDesign mEmbroideryDesign;
 		private int mRunStart;
+		private bool mStoppedForSectionChange;
 		private FirmDownCtrl mFirmDownCtrl;
 		private CommChannel mCommChannel;
 		private AutoResetEvent mEventSignal = new AutoResetEvent(false);
@@ -222,6 +223,22 @@ namespace EcOnPc
 					SendProgress(mEmbroideryDesign);
 					return;
 				}
+				if (exception == TPcExceptionType.exSSSectionChange && mHoopManager.AttachedHoop is MegaHoop)
+				{
+					// the module stopped where the design leaves the section
+					SendProgress(mEmbroideryDesign);
+					ReadHoopPosition(false);
+					mStoppedForSectionChange = true;
+					try
+					{
+						PositionManager.StartNextMegaHoopSectionChange();
+					}
+					catch (HoopSectionChangeException ex)
+					{
+						SendSectionChangeEvent(ex.HoopCode, true);
+					}
+					return;
+				}
 				name = exception.ToString().Substring(2);
 				value = dat2;
 			}
@@ -377,6 +394,12 @@ namespace EcOnPc
 					}
 					case "StopEmbroidery":
 						return CreateReply(name, StopEmbroidery());
+					case "MoveHoopForRelocation":
+						return MoveHoopForRelocation(ParseEnum<OM1CommCtrl.HoopRelocationType>(reader.ExtractItem("type")));
+					case "ContinueHoopSectionChange":
+						return CreateReply(name, ProcessMegaHoopSectionChange(false));
+					case "CancelHoopSectionChange":
+						return CreateReply(name, ProcessMegaHoopSectionChange(true));
 					case "GetEmbroideryLocation":
 						if (ActiveDesign != null && mEmbroideryLocation.ValidEmbroideryLocation(ActiveDesign))
 							return mEmbroideryLocation.CreateEmbroideryLocationInXml(ActiveDesign);
@@ -507,7 +530,8 @@ namespace EcOnPc
 			}
 			Hoop hoop = mHoopManager.AttachedHoop;
 			PositionManager.DesignOffsetFromHoopCenter = new Coordinate(x, y);
-			if (!PositionManager.DoesDesignFitIntoHoop(design, hoop, PositionManager.DesignOffsetFromHoopCenter))
+			// on the mega hoop the design may leave the section: the section change takes over
+			if (!(hoop is MegaHoop) && !PositionManager.DoesDesignFitIntoHoop(design, hoop, PositionManager.DesignOffsetFromHoopCenter))
 			{
 				return false;
 			}
@@ -517,11 +541,27 @@ namespace EcOnPc
 			PositionManager.SetStartStitch(colorIndex, stitchIndex);
 			mEmbroideryLocation.StoreSignatureAndPosition(design, x, y, hoop.HoopCode);
 			mEmbroideryDesign = design;
-			mRunStart = layer.RealLayerStartIndex + (int)stitchIndex;
+			PositionManager.InitMegaHoopSectionChange();
+			return RunEmbroidery(design, colorIndex, stitchIndex);
+		}
+
+		/// <summary>
+		/// Starts the module at a colour and machine stitch; after a section change the hoop already
+		/// stands there. On the mega hoop the stitch where the design leaves the section is marked.
+		/// </summary>
+		private bool RunEmbroidery(ExpDesign design, uint colorIndex, uint stitchIndex)
+		{
+			bool hoopInPlace = PositionManager.EmbroideringAfterHoopSectionChange;
+			mRunStart = design.ExpColorLayerList[(int)colorIndex].RealLayerStartIndex + (int)stitchIndex;
 			design.SetProgress(mRunStart);
-			Coordinate start = new Coordinate(x, y);
+			if (mHoopManager.AttachedHoop is MegaHoop)
+			{
+				PositionManager.InitMegaHoopSectionChange();
+				PositionManager.PrepareNextMegaHoopSectionChangeWhileEmbroidering(design, mHoopManager.AttachedHoop);
+			}
+			Coordinate start = new Coordinate(PositionManager.DesignOffsetFromHoopCenter);
 			design.CalculatePositionOfCurrentStitch(start, false);
-			return SetHoopPosition(start.X, start.Y, false) && om1CommCtrl.OM1SetSRMtoOM1Mode()
+			return (hoopInPlace || SetHoopPosition(start.X, start.Y, false)) && om1CommCtrl.OM1SetSRMtoOM1Mode()
 				&& om1CommCtrl.OM1SendExpLength((int)design.NbOfStitches - mRunStart) && om1CommCtrl.OM1SendExpColorInfo(design.ExpColorLayerList.Count)
 				&& om1CommCtrl.OM1SetSRMColorIdx(colorIndex) && om1CommCtrl.OM1SetSRMStitchIdx(stitchIndex) && om1CommCtrl.OM1StartSRM();
 		}
@@ -540,6 +580,89 @@ namespace EcOnPc
 			}
 			ReadHoopPosition(false);
 			return stopped;
+		}
+
+		/// <summary>
+		/// Goes on with the section change the user confirmed or cancelled; when the section is
+		/// wrong, the event goes out again. After a confirmed change the embroidery goes on from the
+		/// stop.
+		/// </summary>
+		private bool ProcessMegaHoopSectionChange(bool cancel)
+		{
+			try
+			{
+				PositionManager.ProcessMegaHoopSectionChange(cancel);
+			}
+			catch (HoopSectionChangeException ex)
+			{
+				if (!ex.HoopSectionChangeDone)
+				{
+					SendSectionChangeEvent(ex.HoopCode, mStoppedForSectionChange);
+					return false;
+				}
+				bool continueEmbroidery = PositionManager.ProceedAfterMegaHoopSectionChange && mStoppedForSectionChange && !cancel;
+				mStoppedForSectionChange = false;
+				for (int i = 0; mEmbroideryDesign != null && i < mEmbroideryDesign.ExpColorLayerList.Count; i++)
+				{
+					mEmbroideryDesign.ExpColorLayerList[i].RemoveCodeForHoopSectionChange();
+				}
+				if (continueEmbroidery)
+				{
+					uint stitchIndex = mEmbroideryDesign.NbOfStitchesOfCurrentColor - mEmbroideryDesign.RemainingNbOfStitchesOfCurrentColor;
+					return RunEmbroidery(mEmbroideryDesign, mEmbroideryDesign.ProgressColorIdx, stitchIndex);
+				}
+				return cancel || ex.RealHoopMoveDone;
+			}
+			return false;
+		}
+
+		/// <summary>
+		/// The section-change event: the attached section, the next one and where the embroidery
+		/// goes on.
+		/// </summary>
+		private void SendSectionChangeEvent(THoopCode nextCode, bool continueWithEmbroidering)
+		{
+			uint colorIndex = 0;
+			uint stitchIndex = 0;
+			if (mEmbroideryDesign != null)
+			{
+				colorIndex = mEmbroideryDesign.ProgressColorIdx;
+				stitchIndex = (uint)mEmbroideryDesign.GetPcStitchIndexOfCurrentColor();
+			}
+			mCommChannel.PutToChannelAsync("<Event source=\"EmbroideryModul\" exception=\"sSSectionChange\" "
+				+ PositionManager.GetMegaHoopChangeAttributes(mHoopManager.AttachedHoop, nextCode, colorIndex, stitchIndex,
+				om1CommCtrl.OM1GetFeedDogStatus(), om1CommCtrl.OM1GetNeedlePosition(), om1CommCtrl.OM1GetPresserFootStatus(), continueWithEmbroidering)
+				+ "\"/>");
+		}
+
+		/// <summary>
+		/// Moves the hoop away for a hoop or bobbin change, keeping where it stood, or back there.
+		/// </summary>
+		private string MoveHoopForRelocation(OM1CommCtrl.HoopRelocationType type)
+		{
+			Hoop hoop = mHoopManager.AttachedHoop;
+			bool properMove = false;
+			if (type == OM1CommCtrl.HoopRelocationType.backToOrigin)
+			{
+				LoadCurrentHoopCode();
+				try
+				{
+					properMove = PositionManager.SetHoopBackFromRelocation(mHoopManager.AttachedHoop.HoopCode);
+				}
+				catch (HoopSectionChangeException ex)
+				{
+					SendSectionChangeEvent(ex.HoopCode, false);
+				}
+			}
+			else
+			{
+				PositionManager.PositionBeforeRelocation = new Coordinate(hoop.CurrentPosition);
+				PositionManager.HoopCodeBeforeRelocation = hoop.HoopCode;
+				Coordinate target = om1CommCtrl.OM1GetRelocationPosition(type);
+				properMove = om1CommCtrl.OM1MoveSRMHoop((short)target.X, (short)target.Y);
+				ReadHoopPosition(false);
+			}
+			return HoopManager.CreateHoopPositionInXml(mHoopManager.GetHoopCodeOfAttachedHoop(), mHoopManager.AttachedHoop.CurrentPosition, properMove);
 		}
 
 		#endregion

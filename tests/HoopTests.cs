@@ -79,15 +79,16 @@ namespace EcOnPc.Tests
 			Assert.False(PositionManager.DoesPointFitIntoHoop(middle, new Coordinate(701, 0)));
 			Assert.False(PositionManager.DoesPointFitIntoHoop(middle, new Coordinate(0, -501)));
 
-			// a section reaches 550 up and down; seen from the middle section, the lower one lies 800 up
+			// a section reaches 900 up and down from its centre; the lower one lies 800 up
 			MegaHoop mega = (MegaHoop)manager.GetHoop(THoopCode.hcMegaHoopMiddle);
-			Coordinate point = new Coordinate(0, 900);
+			Coordinate point = new Coordinate(0, 1000);
 			Assert.False(mega.IsPointInsideSection(MegaHoop.Section.sMiddle, point));
 			Assert.True(mega.IsPointInsideSection(MegaHoop.Section.sLower, point));
 			Assert.False(mega.IsPointInsideSection(MegaHoop.Section.sUpper, point));
 			Assert.Equal(THoopCode.hcMegaHoopLower, mega.EvaluateMegaHoopCode(point));
 			Assert.Equal(THoopCode.hcMegaHoopMiddle, mega.EvaluateMegaHoopCode(new Coordinate(0, 400)));
 			Assert.Equal(THoopCode.hcMegaHoopUpper, mega.EvaluateMegaHoopCode(new Coordinate(0, -1000)));
+			Assert.True(PositionManager.DoesPointFitIntoHoop(manager.GetHoop(THoopCode.hcMegaHoopLower), point));
 		}
 	}
 }
