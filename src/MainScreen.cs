@@ -163,9 +163,26 @@ namespace EcOnPc
 		/// </summary>
 		private void ConnectMachine()
 		{
+			if (!mDemo)
+			{
+				// the USB cable's port, when it is found
+				FirmDown.RetrieveVcpInterface();
+				if (FirmDown.VcpStatus == TVcpStatus.vsVcp)
+				{
+					mSerialPort = FirmDown.Comport;
+				}
+			}
 			om1CommCtrl.ConnectionStatus = TConnectionStatus.FirmDownRunning;
 			mFirmDownCtrl.DoFirmDown();
-			om1CommCtrl.ConnectionStatus = TConnectionStatus.FirmDownDone;
+			if (FirmDownCtrl.FirmDownStatus == TFirmDownStatus.fdNoError)
+			{
+				om1CommCtrl.ConnectionStatus = TConnectionStatus.FirmDownDone;
+			}
+			else
+			{
+				om1CommCtrl.ConnectionStatus = TConnectionStatus.FirmDownFailed;
+				m_Logger.WriteError("firmware download failed: " + FirmDownCtrl.FirmDownStatus, (int)FirmDownCtrl.FirmDownStatus);
+			}
 			if (om1CommCtrl.OM1Open(mSerialPort) && om1CommCtrl.OM1OptimaAlive() && om1CommCtrl.OM1EmbroideryFrameAlive()
 				&& om1CommCtrl.OM1LoadVersionNM() && om1CommCtrl.OM1LoadVersionSRM()
 				&& om1CommCtrl.OM1SetNMtoOM1Mode() && om1CommCtrl.OM1SetSRMtoOM1Mode())

@@ -1441,8 +1441,11 @@ namespace EcOnPc
 							else // not expected echo or expected echo with 40 as receiver
 							{
 								// While a different echo is awaited, only commands 76, 73, 77 and
-								// 74 update the state. All other frames in that window are neither
+								// 74 and the X half of a position, which comes before the awaited Y
+								// half, update the state. All other frames in that window are neither
 								// applied nor queued.
+								if (hdr.CmdId == (byte)TOptimaCmdId.ocnSendHoopPositionX || hdr.CmdId == (byte)TOptimaCmdId.ocnPositionXReached)
+									SetDeviceState (ref hdr);
 								if (hdr.CmdId == 76)
 									SetDeviceState (ref hdr);
 								if (hdr.CmdId == 73)

@@ -298,7 +298,8 @@ namespace EcOnPc
 	{
 		NoFirmDown,
 		FirmDownRunning,
-		FirmDownDone
+		FirmDownDone,
+		FirmDownFailed
 	}
 
 	public enum TVcpStatus : int

@@ -23,8 +23,17 @@ namespace EcOnPc.Tests
 		readonly TcpClient mClient;
 		string mReceived = "";
 
-		public GuiSession()
+		readonly string mConfigFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "EcOnPc.exe.config");
+		readonly string mConfig;
+
+		/// <summary>
+		/// Starts the program in demo mode, or in machine mode with the demo setting off.
+		/// </summary>
+		public GuiSession(bool demo = true)
 		{
+			mConfig = File.ReadAllText(mConfigFile);
+			if (!demo)
+				File.WriteAllText(mConfigFile, mConfig.Replace("key=\"Demo\" value=\"true\"", "key=\"Demo\" value=\"false\""));
 			TcpListener listener = new TcpListener(IPAddress.Loopback, 4711);
 			listener.Start();
 			string folder = AppDomain.CurrentDomain.BaseDirectory;
@@ -37,7 +46,7 @@ namespace EcOnPc.Tests
 			listener.Stop();
 			mStream = mClient.GetStream();
 			mStream.ReadTimeout = 30000;
-			while (Request("<GUICommand name=\"GetConnectionStatus\"/>").GetAttribute("value") != "FirmDownDone")
+			while (Request("<GUICommand name=\"GetConnectionStatus\"/>").GetAttribute("value") == "FirmDownRunning")
 				Thread.Sleep(100);
 			Thread.Sleep(200);
 		}
@@ -103,6 +112,7 @@ namespace EcOnPc.Tests
 		/// </summary>
 		public void Dispose()
 		{
+			File.WriteAllText(mConfigFile, mConfig);
 			mClient.Close();
 			if (!mProgram.WaitForExit(30000))
 			{
