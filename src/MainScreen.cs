@@ -6,6 +6,7 @@ using System.Net.Sockets;
 using System.Security;
 using System.Threading;
 using System.Windows.Forms;
+using System.Xml;
 using OptimaCommands;
 
 namespace EcOnPc
@@ -23,7 +24,6 @@ namespace EcOnPc
 
 		public Logger m_Logger;
 		private HoopManager mHoopManager;
-		private PositionManager mPositionManager;
 		private EmbroideryLocation mEmbroideryLocation;
 		private ExpDesignCollection mDesignList = new ExpDesignCollection();
 		private int mActiveDesign = -1;
@@ -95,7 +95,8 @@ namespace EcOnPc
 			Microsoft.Win32.Registry.CurrentUser.CreateSubKey(kRegistryLocation).Close();
 
 			mHoopManager = new HoopManager();
-			mPositionManager = new PositionManager(this);
+			// the position manager reaches the hoops and moves through this window
+			new PositionManager(this);
 			mSpeedCurve.LoadSpeedCurveInformation();
 			mEmbroideryLocation = new EmbroideryLocation(kRegistryLocation);
 			om1CommCtrl.Demo = mDemo;
@@ -368,17 +369,17 @@ namespace EcOnPc
 						return CreateHoopStatusInXml(LoadCurrentHoopCode(), ParseEnum<ExpectedFootState>(reader.ExtractItem("expectedFootState")));
 					case "SetHoopPosition":
 					{
-						int x = System.Xml.XmlConvert.ToInt32(reader.ExtractItem("xPos"));
-						int y = System.Xml.XmlConvert.ToInt32(reader.ExtractItem("yPos"));
-						bool properMove = SetHoopPosition(x, y, System.Xml.XmlConvert.ToBoolean(reader.ExtractItem("relative")));
+						int x = XmlConvert.ToInt32(reader.ExtractItem("xPos"));
+						int y = XmlConvert.ToInt32(reader.ExtractItem("yPos"));
+						bool properMove = SetHoopPosition(x, y, XmlConvert.ToBoolean(reader.ExtractItem("relative")));
 						return HoopManager.CreateHoopPositionInXml(mHoopManager.GetHoopCodeOfAttachedHoop(), mHoopManager.AttachedHoop.CurrentPosition, properMove);
 					}
 					case "GetGaugeOffset":
 						return CreateGaugeOffsetInXml(name, true);
 					case "SetGaugeOffset":
 					{
-						sbyte x = System.Xml.XmlConvert.ToSByte(reader.ExtractItem("xPos"));
-						sbyte y = System.Xml.XmlConvert.ToSByte(reader.ExtractItem("yPos"));
+						sbyte x = XmlConvert.ToSByte(reader.ExtractItem("xPos"));
+						sbyte y = XmlConvert.ToSByte(reader.ExtractItem("yPos"));
 						return CreateGaugeOffsetInXml(name, om1CommCtrl.OM1SetSRMKorrValues(x, y) && om1CommCtrl.OM1GaugeCenterOfHoop(x, y));
 					}
 					case "SetUpperThreadSupervision":
@@ -403,10 +404,10 @@ namespace EcOnPc
 						return CreateReply(name, SetDemoState(reader));
 					case "StartEmbroidery":
 					{
-						uint colorIndex = System.Xml.XmlConvert.ToUInt32(reader.ExtractItem("colorIndex"));
-						int stitchIndex = System.Xml.XmlConvert.ToInt32(reader.ExtractItem("stitchIndex"));
-						int x = System.Xml.XmlConvert.ToInt32(reader.ExtractItem("xPos"));
-						int y = System.Xml.XmlConvert.ToInt32(reader.ExtractItem("yPos"));
+						uint colorIndex = XmlConvert.ToUInt32(reader.ExtractItem("colorIndex"));
+						int stitchIndex = XmlConvert.ToInt32(reader.ExtractItem("stitchIndex"));
+						int x = XmlConvert.ToInt32(reader.ExtractItem("xPos"));
+						int y = XmlConvert.ToInt32(reader.ExtractItem("yPos"));
 						return CreateReply(name, StartEmbroidery(colorIndex, stitchIndex, x, y));
 					}
 					case "StopEmbroidery":
@@ -558,6 +559,7 @@ namespace EcOnPc
 			PositionManager.SetStartStitch(colorIndex, stitchIndex);
 			mEmbroideryLocation.StoreSignatureAndPosition(design, x, y, hoop.HoopCode);
 			mEmbroideryDesign = design;
+			// a new start: no section change goes on
 			PositionManager.InitMegaHoopSectionChange();
 			return RunEmbroidery(design, colorIndex, stitchIndex);
 		}
