@@ -31,7 +31,6 @@ namespace EcOnPc
 		int mProgressCounter;
 
 		// design as the module holds it
-		int mExpLength;
 		int mNbOfColors;
 		int mFragmentColor;
 		int mFragmentPacket;
@@ -183,7 +182,7 @@ namespace EcOnPc
 						mKorrY = (sbyte)b2;
 						return Reply(TOptimaCmdId.ocnAckSetAbsolutPosition, device, b1, b2);
 					case TOptimaCmdId.ocnSendExpLength:
-						mExpLength = b1 * 256 + b2;
+						// a new run: the counter starts again and the fragments come anew
 						mProgressCounter = 0;
 						mFragments.Clear();
 						mRequested.Clear();
