@@ -163,6 +163,7 @@ namespace EcOnPc
 				if(Key != null)
 				{
 					string comPortValue = (string)Key.GetValue("PortName","undef");
+					Key.Close();
 					if(comPortValue == comportName)
 					{
 						found = true;

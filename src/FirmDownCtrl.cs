@@ -86,6 +86,8 @@ namespace EcOnPc {
             if (disposing && components != null) {
                 components.Dispose();
             }
+            if (disposing)
+                Timer1.Dispose();
             base.Dispose(disposing);
         }
 
@@ -103,13 +105,13 @@ namespace EcOnPc {
 
         private void Timer1_Elapsed(object sender, System.Timers.ElapsedEventArgs e) {
             try {
-                // When finished, ErrorHandler stores the final status before it may throw, so the
-                // wait loop in DoFirmDown ends even on error.
+                // When finished, the timer stops and ErrorHandler stores the final status before it
+                // may throw, so the wait loop in DoFirmDown ends even on error.
                 if (FirmDown.FirmDownIsFinished() == TFirmDownStatus.fdFinished) {
                     TFirmDownStatus status = FirmDown.FirmDownError();
                     FirmDown.FirmDownClose();
-                    FirmDownCtrl.ErrorHandler((int)status, status.ToString());
                     Timer1.Enabled = false;
+                    FirmDownCtrl.ErrorHandler((int)status, status.ToString());
                 }
                 else {
                     mFirmDownStatus = TFirmDownStatus.fdRunning;

@@ -697,11 +697,12 @@ namespace EcOnPc
 		{
 			m_ExpectedEcho = TOptimaCmdId.ocnSendHoopPositionY;
 			// The request is answered by X and then Y position reports. The echo awaited is the Y
-			// report, after which XYPosAbsolute holds the pair, or throws if it does not.
+			// report, after which XYPosAbsolute holds the pair; without a valid pair the result is
+			// false.
 			m_ComOKToSRM = SendCommand(TOptimaM1ComMember.ocmSRMA200, TOptimaCmdId.ocnGetHoopPosition, (byte)m_PCState, (byte)(m_PCState>>8),
 				TReceiveMode.rmSync);
-			co = XYPosAbsolute;
-			return m_ComOKToSRM;
+			co = m_XYPosAbsoluteValid ? XYPosAbsolute : null;
+			return m_ComOKToSRM && co != null;
 		}
 
 		public Coordinate OM1GetRelocationPosition(HoopRelocationType relocationType)
@@ -1227,11 +1228,11 @@ namespace EcOnPc
 		}
 		public bool OM1NoThreadSewingAllowed ()
 		{
-			// The method returns false whenever the psNoThreadSewing bit is set.
+			// The method returns true whenever the psNoThreadSewing bit is set.
 			if ((m_PCState & (ulong)TPCStatus.psNoThreadSewing) == (ulong)TPCStatus.psNoThreadSewing)
-				return false;
-			else
 				return true;
+			else
+				return false;
 		}
 
 		public void OM1Set8StitchStop (T8StitchStop code)
@@ -1639,19 +1640,20 @@ namespace EcOnPc
 				// this status transition indicates a hoop change or an stop of the start / stop unit button pressed
 				// will stop the embroidering de facto double both states brake released than setting brake again
 				case TOptimaCmdId.ocnSetMainDriveBrake:
+					LogSRMStatusChange(state);
 					m_ESState = state;
 					// Forcing progress makes the next supervision cycle report progress even if
 					// the line count is not a multiple of 5.
 					forceProgress = true;	// enforce sending progress in regular turns to avoid just the stop message wo any progress
 					m_EmbroideryStopForHoopMoving = true;
 					CreatePcException(TPcExceptionType.exSSPauseAutoContinue, 0);	// is a status change from running to stop request
-					LogSRMStatusChange(state);
 					break;
 				case TOptimaCmdId.ocnResetMainDrive:
 					forceProgress = true;
+					// log any changes
+					LogSRMStatusChange(state);
 					// a resett main drive changed the state while embroidery is running
 					m_ESState = state;
-					// log any changes
 					if ((state & (ulong)TSMStatusID.psThreadMiss) != 0)
 					{	// Oberfadenfehler waehrend des näheNs melden
 						CreatePcException(TPcExceptionType.exUpperthreadLost, 0);
@@ -1671,8 +1673,6 @@ namespace EcOnPc
 					}
 					else
 						m_ESState = state;	// undetected exemption
-
-					LogSRMStatusChange(state);
 					break;
 				case TOptimaCmdId.ocnGetVersion:
 				case TOptimaCmdId.ocnSetSRMtoOM1Mode:
@@ -1960,10 +1960,9 @@ namespace EcOnPc
 				// wait for ack only if bytes sent: no acks => exception => create PC exception and dispatch PC event
 				case TReceiveMode.rmSync: 
 					// Holding the lock for the whole send-and-wait means only one synchronous
-					// command is outstanding at a time. Event queue access uses the same lock, so
-					// GetNextOptimaEvent and CreatePcException block until the echo arrives or the
-					// wait times out.
-					lock (this)
+					// command is outstanding at a time. Event queue access takes another lock, so
+					// the receive thread can queue events while it delivers the echo.
+					lock (m_Semaphore)
 					{
 						// preset semaphores and flags
 						m_SemaphoreSignaled = false;
@@ -2064,7 +2063,7 @@ namespace EcOnPc
 				attempt++;
 				count = serialConnection1.Write(buffer, relPos, sendLimit);
 				// A zero-byte write leads to a port probe. If the port is gone it is closed and 0
-				// is returned.
+				// is returned; otherwise the send ends with the bytes sent so far.
 				if (count == 0)
 				{
 					if (!OM1GetCommState()) 
@@ -2075,6 +2074,7 @@ namespace EcOnPc
 					}
 					else
 						m_LogOutput.WriteError("No Bytes sent BUT NO ERROR detected", count);
+					break;
 				}
 				if (attempt>1)
 					m_LogOutput.WriteError("mehrfach senden nötig", 0);
@@ -2084,8 +2084,8 @@ namespace EcOnPc
 				sendLimit -= count;
 				relPos += count;
 			}
-			// The value returned is the count of the last Write call.
-			return count;
+			// The value returned is the count of all bytes sent.
+			return relPos;
 		}
 
 		/// <summary>
@@ -2098,9 +2098,6 @@ namespace EcOnPc
 		/// <returns></returns>
 		public unsafe bool SendExpFragment (ExpFragmentBuffer fragmentBuffer, int validElements, int clrIndex, int paket)
 		{
-			// The longer write timeout covers the bulk transfer. Both exit paths set it back to
-			// 1000.
-			serialConnection1.WriteTimeOut = 10000;
 			byte[] ExpBuffer = new byte [400];
 
 			// send header
@@ -2108,6 +2105,9 @@ namespace EcOnPc
 				(byte)clrIndex, (byte)paket, TReceiveMode.rmAsync);
 			if (!m_ComOKToSRM)
 				return false;
+			// The longer write timeout covers the bulk transfer. Both exit paths below set it
+			// back to 1000.
+			serialConnection1.WriteTimeOut = 10000;
 
 			// The short pause gives the receiver time to handle the fragment header before the
 			// stitch bytes follow.

@@ -108,6 +108,7 @@ namespace EcOnPc {
             mReceiverCounter = 0;
             mPDS = TPrgogressDetectionStatus.pdsIdle;
             mProgressCounter = 0;
+            mProgressCounterValid = false;
 
             mNextPoll = false;
 

@@ -87,6 +87,18 @@ namespace EcOnPc.Tests
 		}
 
 		[Fact]
+		public void SewingWithoutUpperThreadIsAllowedOnlyWhenSetSo()
+		{
+			using (OM1CommCtrl om1 = DemoControl())
+			{
+				om1.OM1SetUpperThreadSupervision(TNoThreadSewing.ntAllowed);
+				Assert.True(om1.OM1NoThreadSewingAllowed());
+				om1.OM1SetUpperThreadSupervision(TNoThreadSewing.ntNotAllowed);
+				Assert.False(om1.OM1NoThreadSewingAllowed());
+			}
+		}
+
+		[Fact]
 		public void AfterTheStartTheTicksAskForFragmentsReportProgressAndEnd()
 		{
 			using (OM1CommCtrl om1 = DemoControl())

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
@@ -18,6 +19,18 @@ namespace EcOnPc.Tests
 		static byte[] Frame(byte receiver, TOptimaCmdId cmd, byte sender, byte b1, byte b2)
 		{
 			return new byte[] { receiver, (byte)cmd, sender, b1, b2, (byte)(receiver ^ (byte)cmd ^ sender ^ b1 ^ b2) };
+		}
+
+		/// <summary>
+		/// Writes the frames in one go from the machine's end of the line.
+		/// </summary>
+		static void Send(FileStream machine, params byte[][] frames)
+		{
+			List<byte> bytes = new List<byte>();
+			foreach (byte[] frame in frames)
+				bytes.AddRange(frame);
+			machine.Write(bytes.ToArray(), 0, bytes.Count);
+			machine.Flush();
 		}
 
 		[Fact]
@@ -88,11 +101,7 @@ namespace EcOnPc.Tests
 							progress.Set();
 				};
 				Assert.True(om1.OM1Open(line.ProgramEnd));
-				byte[] frames = new byte[12];
-				Frame(41, TOptimaCmdId.ocnSendNMSpeed, 40, 0, 101).CopyTo(frames, 0);
-				Frame(40, TOptimaCmdId.ocnSendDeviceState, 41, 0, 0).CopyTo(frames, 6);
-				machine.Write(frames, 0, frames.Length);
-				machine.Flush();
+				Send(machine, Frame(41, TOptimaCmdId.ocnSendNMSpeed, 40, 0, 101), Frame(40, TOptimaCmdId.ocnSendDeviceState, 41, 0, 0));
 				Assert.True(progress.WaitOne(2000));
 				Assert.Equal(100, om1.ProgressCounter);
 				om1.OM1Close();
@@ -109,6 +118,54 @@ namespace EcOnPc.Tests
 				Stopwatch watch = Stopwatch.StartNew();
 				Assert.False(om1.OM1OptimaAlive());
 				Assert.InRange(watch.ElapsedMilliseconds, 2000, 3000);
+				// no position has come yet
+				Coordinate position;
+				Assert.False(om1.OM1GetHoopPositionAbsolute(out position));
+				om1.OM1Close();
+			}
+		}
+
+		[Fact]
+		public void MainDriveFramesRaiseTheirChangesAlsoWhileARequestWaitsForItsEcho()
+		{
+			using (PtyPair line = new PtyPair())
+			using (OM1CommCtrl om1 = new OM1CommCtrl())
+			using (FileStream machine = new FileStream(line.MachineEnd, FileMode.Open, FileAccess.Write, FileShare.ReadWrite, 1))
+			{
+				List<TPcExceptionType> exceptions = new List<TPcExceptionType>();
+				om1.OM1Command += delegate
+				{
+					int dat1 = 0, dat2 = 0;
+					TOptimaCmdId cmd;
+					while ((cmd = om1.GetNextOptimaEvent(ref dat1, ref dat2)) != TOptimaCmdId.ocnNotSet)
+						if (cmd == TOptimaCmdId.ocnPCException)
+							lock (exceptions)
+								exceptions.Add((TPcExceptionType)dat1);
+				};
+				Assert.True(om1.OM1Open(line.ProgramEnd));
+				Send(machine, Frame(42, TOptimaCmdId.ocnResetMainDrive, 40, (byte)TSMStatusID.psNeedleUp, 0),
+					Frame(42, TOptimaCmdId.ocnSetMainDriveBrake, 40, (byte)(TSMStatusID.psNeedleUp | TSMStatusID.psFreehand), 0));
+				for (int i = 0; i < 20 && !exceptions.Contains(TPcExceptionType.exSSPauseAutoContinue); i++)
+					Thread.Sleep(100);
+				lock (exceptions)
+				{
+					Assert.Contains(TPcExceptionType.exNeedleUp, exceptions);
+					Assert.Contains(TPcExceptionType.exFreeArmFlagChanged, exceptions);
+				}
+
+				// the brake frame raises its event on the receive thread while the request waits
+				Thread answer = new Thread(delegate ()
+				{
+					Thread.Sleep(300);
+					Send(machine, Frame(42, TOptimaCmdId.ocnSetMainDriveBrake, 40, 0, 0),
+						Frame(42, TOptimaCmdId.ocnSendHoopPositionX, 40, 10199 / 256, 10199 % 256),
+						Frame(42, TOptimaCmdId.ocnSendHoopPositionY, 40, 9899 / 256, 9899 % 256));
+				});
+				answer.Start();
+				Coordinate position;
+				Assert.True(om1.OM1GetHoopPositionAbsolute(out position));
+				Assert.Equal(100, position.X);
+				Assert.Equal(-50, position.Y);
 				om1.OM1Close();
 			}
 		}
