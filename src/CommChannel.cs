@@ -154,8 +154,9 @@ namespace EcOnPc
 
 		private void DoMinimalSleep()
 		{
-			// This keeps sends at least 200 ms apart: a write 50 ms ago means sleeping 150 ms.
-			long passedTicks = GetTickCount() - mTimeStamp;
+			// This keeps sends at least 200 ms apart: a write 50 ms ago means sleeping 150 ms. The
+			// difference is taken in uint, so it stays right when the tick count wraps.
+			long passedTicks = GetTickCount() - (uint)mTimeStamp;
 			passedTicks = 200 - passedTicks;
 			if(passedTicks > 0)
 				Thread.Sleep((int)passedTicks);

@@ -236,7 +236,7 @@ namespace EcOnPc
                     name = name.Replace('\xD9', 'U');
                     name = name.Replace('\xDA', 'U');
                     name = name.Replace('\xDB', 'U');
-                    name = name.Replace('\xDC', 'U');
+                    name = name.Replace("\xDC", "Ue");
                     name = name.Replace('\xDD', 'Y');
                     name = name.Replace('\xDE', 'p');
                     name = name.Replace('\xDF', 'b');

@@ -20,9 +20,8 @@ namespace EcOnPc
 			XmlTextWriter writer = new XmlTextWriter(stringWriter);
 
 			writer.Formatting = Formatting.Indented;
-			// Fixed at 1 because at most one design is written below, whatever the collection
-			// holds.
-			int nbOfDesignsInList = 1;
+			// At most one design is written below: the active one, when it is in the collection.
+			int nbOfDesignsInList = (active >= 0 && active < designCollection.Count) ? 1 : 0;
 
 			writer.WriteStartElement("DesignList");
 			_WriteElement(writer, "number_of_designs", nbOfDesignsInList.ToString());
@@ -210,7 +209,7 @@ namespace EcOnPc
 			xmlValue = xmlValue + "doneStitch = \"" + doneStitches.ToString() + "\" ";
 			xmlValue = xmlValue + "doneStitchColor = \"" + doneStitchesOfColor.ToString() + "\" ";
 			xmlValue = xmlValue + "xPos = \"" + coordinate.X.ToString() + "\" ";
-			xmlValue = xmlValue + "yPos = \"" + coordinate.Y.ToString() + " ";
+			xmlValue = xmlValue + "yPos = \"" + coordinate.Y.ToString() + "\" ";
 
 			return xmlValue;
 		}

@@ -145,7 +145,7 @@ namespace EcOnPc
             }
             else
             {
-                xmlWrt.WriteAttributeString("valid", "true");
+                xmlWrt.WriteAttributeString("valid", "false");
             }
             xmlWrt.WriteStartElement("Calibration");
             // The remaining states are written as enum member names, so the receiver depends on
@@ -206,7 +206,7 @@ namespace EcOnPc
             if (status)
                 xmlWrt.WriteAttributeString("valid", "true");
             else
-                xmlWrt.WriteAttributeString("valid", "true");
+                xmlWrt.WriteAttributeString("valid", "false");
 
             xmlWrt.WriteStartElement("PresserFoot");
             xmlWrt.WriteAttributeString("value", footStatus.ToString());

@@ -87,6 +87,8 @@ namespace EcOnPc
                 enableLog = false;
                 return null;
             }
+            // A fresh file is made once; later writes append to it.
+            createNewFile = false;
 
 
             StreamWriter w = new StreamWriter(fs);

@@ -293,7 +293,7 @@ namespace EcOnPc
 			design.CalculatePositionOfCurrentStitch(position, false);
 			mEmbroideryLocation.StoreProgress(design.NbOfStitchesOfCurrentColor - design.RemainingNbOfStitchesOfCurrentColor, design.ProgressColorIdx);
 			mCommChannel.PutToChannelAsync("<Event source=\"EmbroideryModul\" exception=\"embroideryProgress\" "
-				+ ExpToXml.GetProgressInXml(design, position) + "\"/>");
+				+ ExpToXml.GetProgressInXml(design, position) + "/>");
 		}
 
 		private void SendEvent(string name, string value)

@@ -43,7 +43,7 @@ namespace EcOnPc.Tests
 				gui.WaitForEvent("embroideryFinished");
 				XmlElement last = gui.Events.FindLast(e => e.GetAttribute("exception") == "embroideryProgress");
 				Assert.Equal("220", last.GetAttribute("doneStitch"));
-				Assert.Equal("1500", last.GetAttribute("yPos").Trim());
+				Assert.Equal("1500", last.GetAttribute("yPos"));
 			}
 		}
 

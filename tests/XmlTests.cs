@@ -44,6 +44,16 @@ namespace EcOnPc.Tests
 		}
 
 		[Fact]
+		public void StatusRepliesAreValidOnlyWithTheirConnection()
+		{
+			XmlDocument reply = Load(GuiRequestXmlWrapper.CreateReplyGetEmbroideryModulStatus(false, TCalibrationState.pcCalibrated,
+				THoopCode.hcLargeHoop, TFreiarmCode.mcNormal, TTransporterState.tsDown, TNeedlePosition.npFrei, TFootState.fsUp));
+			Assert.Equal("false", reply.DocumentElement.GetAttribute("valid"));
+			reply = Load(GuiRequestXmlWrapper.CreateReplyGetSewingMachineStatus(false, TTransporterState.tsDown, TNeedlePosition.npFrei, TFootState.fsUp));
+			Assert.Equal("false", reply.DocumentElement.GetAttribute("valid"));
+		}
+
+		[Fact]
 		public void DesignPropertiesGiveTheCountsAndBothThreads()
 		{
 			string file = Path.Combine(Path.GetTempPath(), "econpc-properties.xml");
