@@ -553,9 +553,8 @@ namespace EcOnPc
 			mPosition = new Coordinate(x, y);
 			if (mRegistryKey == null)
 			{
-				// OpenSubKey returns null when the key does not exist, and the SetValue calls
-				// below would then throw.
-				mRegistryKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(mRegistryLocation, true);
+				// CreateSubKey also makes the key when it does not exist yet.
+				mRegistryKey = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(mRegistryLocation);
 			}
 			mRegistryKey.SetValue(kKeyExpSignature, mSignature);
 			mRegistryKey.SetValue(kKeyExpXoffset, x);
@@ -572,6 +571,9 @@ namespace EcOnPc
 		{
 			string refSignature = CreateSignature(expDesign);
 			Microsoft.Win32.RegistryKey rk = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(mRegistryLocation, false);
+			// Without the key no location was ever stored.
+			if (rk == null)
+				return false;
 			mSignature = (string)rk.GetValue(kKeyExpSignature, "init");
 			bool resultat = false;
 			if (refSignature == mSignature)
@@ -600,7 +602,7 @@ namespace EcOnPc
 			mStitchIndex = stitchIndex;
 			if (mRegistryKey == null)
 			{
-				mRegistryKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(mRegistryLocation, true);
+				mRegistryKey = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(mRegistryLocation);
 			}
 			mRegistryKey.SetValue(kKeyExpStitchIndex, (int)stitchIndex);
 			mRegistryKey.SetValue(kKeyExpColorIndex, (int)colorIndex);
@@ -610,6 +612,9 @@ namespace EcOnPc
 		public void RestoreEmbroideryLocation(ref uint stitchIndex, ref uint colorIndex, ref int xOffset, ref int yOffset, ref OptimaCommands.THoopCode hoopCode)
 		{
 			Microsoft.Win32.RegistryKey rk = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(mRegistryLocation, false);
+			// Without the key the values passed in stay as they are.
+			if (rk == null)
+				return;
 			// The stored values are DWORDs that come back as int; they are cast back to uint, so
 			// values above int.MaxValue do not survive the round trip.
 			int x = (int)rk.GetValue(kKeyExpStitchIndex, 0);
@@ -661,7 +666,7 @@ namespace EcOnPc
 			if ((idx1 >= 0) && (idx2 > 0))
 			{
 				//remove edit marker from file name
-				name = name.Substring(0, idx1 - 1) + name.Substring(idx2 + 1, name.Length - idx2 - 1);
+				name = name.Substring(0, Math.Max(idx1 - 1, 0)) + name.Substring(idx2 + 1, name.Length - idx2 - 1);
 			}
 			name = name.ToLower();
 			return name + ";" + expDesign.DesignInfo.NbOfColors;
@@ -708,6 +713,8 @@ namespace EcOnPc
 		private Coordinate startpoint = new Coordinate(); //bounding rectanlge of the current color layer
 		private Coordinate endpoint = new Coordinate();
 		private int mRealLayerStartIndex;
+		private int mNbOfPcStitches;
+		private byte mCodeBeforeHoopSectionChange;
 		private float[] mEmbroideryTimeArray;
 		private uint mEmbroideryTime;
 		#region properties
@@ -724,7 +731,7 @@ namespace EcOnPc
 
 		public uint NbOfPcStitches
 		{
-			get { return (uint)mPcColorLayer.Length; }
+			get { return (uint)mNbOfPcStitches; }
 		}
 
 		public uint NbOfStitches
@@ -798,7 +805,7 @@ namespace EcOnPc
 		public uint GetRemainingEmbroideryTime(uint currentIndex)
 		{
 			// A cached total is reused only when asked from index 0; any other index recalculates
-			// and overwrites the cache.
+			// and leaves the cache alone.
 			if ((currentIndex == 0) && (mEmbroideryTime != 0))
 			{
 				return mEmbroideryTime;
@@ -808,6 +815,8 @@ namespace EcOnPc
 			{
 				emtm += mEmbroideryTimeArray[i];
 			}
+			if (currentIndex != 0)
+				return (uint)(emtm + 0.5f);
 			mEmbroideryTime = (uint)(emtm + 0.5f);
 			return mEmbroideryTime;
 		}
@@ -889,13 +898,14 @@ namespace EcOnPc
 					} while ((i < this.ColorLayer.Length) && (this.ColorLayer[i].code == (int)OptimaCommands.EExpCodes.stitch));
 				}
 				// Stops once every source stitch is consumed; entries of mPcColorLayer from c up
-				// to the end keep their earlier values, so NbOfPcStitches counts the whole array
-				// and not only the c entries written here.
+				// to the end keep their earlier values, so NbOfPcStitches counts only the c
+				// entries written here.
 				if (i >= this.ColorLayer.Length)
 				{
 					break;
 				}
 			}//end while(i < this.ColorLayer.Length)
+			mNbOfPcStitches = c;
 		}
 		private static bool MergingMakeSense(int x1, int y1, int x2, int y2)
 		{
@@ -925,13 +935,16 @@ namespace EcOnPc
 				// 0 and indices past the end are ignored.
 				stitchIndex--;// take oner stitch of until the hoop is changed
 				this.codeForHoopSectionChangeApplied = true;
+				// The code it replaces comes back when the mark is removed.
+				if (mColorLayer[stitchIndex].code != (int)OptimaCommands.EExpCodes.hoopMoveM5)
+					mCodeBeforeHoopSectionChange = mColorLayer[stitchIndex].code;
 				mColorLayer[stitchIndex].code = (int)OptimaCommands.EExpCodes.hoopMoveM5;
 			}
 		}
 		public void RemoveCodeForHoopSectionChange()
 		{
-			// Only clears codes after a mark was set; every hoopMoveM5 becomes a normal stitch
-			// again.
+			// Only clears codes after a mark was set; every hoopMoveM5 gets back the code the
+			// mark replaced.
 			if (!this.codeForHoopSectionChangeApplied)
 			{
 				return;
@@ -940,7 +953,7 @@ namespace EcOnPc
 			{
 				if (mColorLayer[i].code == (int)OptimaCommands.EExpCodes.hoopMoveM5)
 				{
-					mColorLayer[i].code = (int)OptimaCommands.EExpCodes.stitch;
+					mColorLayer[i].code = mCodeBeforeHoopSectionChange;
 				}
 			}
 			this.codeForHoopSectionChangeApplied = false;

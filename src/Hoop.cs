@@ -166,9 +166,9 @@ namespace EcOnPc
 			bool val = true;
 
 			Coordinate temp = mChangePosition - mCenter - (absoluteCoordinate - mChangePositionAbsolute);
-			// offset is changed only when the positions match, and then it becomes zero; otherwise
-			// it keeps the caller's value, which is what gets checked against the 2-unit limit.
-			if (temp.Equals(mCurrentPosition))
+			// offset becomes the difference from the stored position, which is checked against the
+			// 2-unit limit; matching positions leave the caller's value.
+			if (!temp.Equals(mCurrentPosition))
 			{
 				offset.SetCoordinate(temp - mCurrentPosition);
 			}
@@ -224,6 +224,7 @@ namespace EcOnPc
 				mVerticalOffset = new Coordinate(0, XmlConvert.ToInt32(hoopReader.ExtractItem("verticaloffset")));
 
 				mChangePosition = new Coordinate(XmlConvert.ToInt32(hoopReader.ExtractItem("changeposition")), XmlConvert.ToInt32(hoopReader.GetAttribute("y")));
+				hoopReader.Close();
 				mCurrentPosition = new Coordinate(mChangePosition - mCenter);
 				const int maxCoords = 256;
 				// At most 256 outline points are accepted; more would overrun this array.
@@ -244,7 +245,7 @@ namespace EcOnPc
 				{
 					string text = "failed to read XML file " + mHoopFileName + ex;
 					System.Windows.Forms.MessageBox.Show(text);
-
+					return false;
 				}
 				mOutline = new Coordinate[i];
 				i = 0;

@@ -162,8 +162,9 @@ namespace EcOnPc
          else
          {
             // find out if the attached hoop is changed
-            // we also have to check for a hoop type change
-            if (mAttachedHoop.HoopCode != code)
+            // we also have to check for a hoop type change; a hoop missing from the list is not
+            // taken
+            if (mAttachedHoop.HoopCode != code && mHoopList.GetHoop(code) != null)
             {
                // save current position 
                OptimaCommands.THoopCode eOldHoopCode = mAttachedHoop.HoopCode;

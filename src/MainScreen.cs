@@ -651,7 +651,7 @@ namespace EcOnPc
 			mCommChannel.PutToChannelAsync("<Event source=\"EmbroideryModul\" exception=\"sSSectionChange\" "
 				+ PositionManager.GetMegaHoopChangeAttributes(mHoopManager.AttachedHoop, nextCode, colorIndex, stitchIndex,
 				om1CommCtrl.OM1GetFeedDogStatus(), om1CommCtrl.OM1GetNeedlePosition(), om1CommCtrl.OM1GetPresserFootStatus(), continueWithEmbroidering)
-				+ "\"/>");
+				+ "/>");
 		}
 
 		/// <summary>

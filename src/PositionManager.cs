@@ -599,7 +599,7 @@ namespace EcOnPc
                // update the megaHoop Code - must be done after half of the cassa is embroidered!!
                nextHoopCode = MegaHoop.GetMegaHoopCode(currentSection);
             }
-            else if (noStitchesInThisSection == sectionOffsetMax)
+            else if (noStitchesInThisSection == sectionOffsetMax && sectionOffsetMax > 0)
             {
                if (currentSection == MegaHoop.Section.sMiddle)
                {
@@ -695,7 +695,7 @@ namespace EcOnPc
 
             // add the start parameters
             xmlString += "colorIndex = \"" + colorIndex.ToString() + "\" ";
-            xmlString += "stitchIndex = \"" + stitchIndex.ToString() + " ";
+            xmlString += "stitchIndex = \"" + stitchIndex.ToString() + "\" ";
 
          }
          catch(Exception)

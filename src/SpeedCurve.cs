@@ -56,16 +56,18 @@ namespace EcOnPc
 					string item = reader.ExtractItem("pt");
 					if(item.Length == 0)
 						break;
-					// A stchlen outside 0..249 throws IndexOutOfRangeException, which
-					// FormatException does not catch; entries missing from the file keep their
-					// defaults.
+					// A stchlen outside 0..249 throws IndexOutOfRangeException, which fails the
+					// load like a missing or malformed file; entries missing from the file keep
+					// their defaults.
 					ji = XmlConvert.ToInt32(reader.GetAttribute("stchlen"));
 					mSpeedCurve[ji].x = XmlConvert.ToInt32(reader.GetAttribute("x"));
 					mSpeedCurve[ji].y = XmlConvert.ToInt32(reader.GetAttribute("y"));
 				}
+				reader.Close();
 			}
-			catch(FormatException)
+			catch(Exception)
 			{
+				mSpeedCurve = null;
 				return false;
 			}
 			return true;
@@ -89,8 +91,8 @@ namespace EcOnPc
 			}
 			// Casting to sbyte reinterprets the low byte as signed, so 0xF0 becomes -16 and yields
 			// 16; 0x80 becomes -128, whose absolute value is 128.
-			x = Math.Abs((sbyte)x);	// ec5 'x' might be negative 0x80
-			y = Math.Abs((sbyte)y);	// for 'left' and 'down'
+			x = Math.Abs((int)(sbyte)x);	// ec5 'x' might be negative 0x80
+			y = Math.Abs((int)(sbyte)y);	// for 'left' and 'down'
 			if(x >= kSpCL) x = kSpCL -1;
 			if(y >= kSpCL) y = kSpCL -1;
 

@@ -26,7 +26,9 @@ namespace EcOnPc.Tests
 			Assert.Equal(84.5f, design.DesignInfo.Height);
 			Assert.Equal(7f, design.DesignInfo.StartLeft);
 			Assert.Equal(79.5f, design.DesignInfo.StartBottom);
-			Assert.True(design.ExpColorLayerList[1].GetRemainingEmbroideryTime(0) > design.ExpColorLayerList[1].GetRemainingEmbroideryTime(8));
+			uint layerTime = design.ExpColorLayerList[1].GetRemainingEmbroideryTime(0);
+			Assert.True(layerTime > design.ExpColorLayerList[1].GetRemainingEmbroideryTime(8));
+			Assert.Equal(layerTime, design.ExpColorLayerList[1].GetRemainingEmbroideryTime(0));
 
 			ExpDesignCollection list = new ExpDesignCollection();
 			list.Add(design);
@@ -39,7 +41,7 @@ namespace EcOnPc.Tests
 			XmlDocument coordinates = new XmlDocument();
 			coordinates.LoadXml(ExpToXml.CreateDesignInXmlFast(design));
 			XmlNodeList threads = coordinates.SelectNodes("/Design/thread_list/thread");
-			Assert.StartsWith("30,0,0,50,-100,0,50,-50,5,5", threads[0].SelectSingleNode("coord/p/@t").Value);
+			Assert.Equal("30,0,0,50,-100,0,50,-50,5,5", threads[0].SelectSingleNode("coord/p/@t").Value);
 			Assert.Equal("8", threads[1].SelectSingleNode("start_stitch/@value").Value);
 			Assert.Equal("5,-423", threads[1].SelectSingleNode("start_position/@value").Value);
 		}
@@ -56,6 +58,33 @@ namespace EcOnPc.Tests
 			Assert.Equal(3, design.GetPcStitchIndex(5, 0));
 			Assert.Equal(-800, design.ExpColorLayerList[1].PcColorLayer[0].deltaY);
 			Assert.Equal(1, design.GetPcStitchIndex(8, 1));
+		}
+
+		[Fact]
+		public void ASectionChangeMarkOnAJumpIsTakenBackToTheJump()
+		{
+			ExpColorLayer layer = Load().ExpColorLayerList[0];
+			layer.SetCodeForHoopSectionChange(6);
+			Assert.Equal((byte)EExpCodes.hoopMoveM5, layer.ColorLayer[5].code);
+			layer.RemoveCodeForHoopSectionChange();
+			Assert.Equal((byte)EExpCodes.moveTo, layer.ColorLayer[5].code);
+		}
+
+		[Fact]
+		public void ALocationUnderAKeyNotMadeYetIsInvalidUntilTheFirstStoreMakesIt()
+		{
+			string key = @"Software\EcOnPc\Test" + System.Guid.NewGuid().ToString("N");
+			EmbroideryLocation location = new EmbroideryLocation(key);
+			ExpDesign design = Load();
+			Assert.False(location.ValidEmbroideryLocation(design));
+			uint stitch = 5, color = 1;
+			int x = 0, y = 0;
+			THoopCode hoop = THoopCode.hcNoHoop;
+			location.RestoreEmbroideryLocation(ref stitch, ref color, ref x, ref y, ref hoop);
+			Assert.Equal(5u, stitch);
+			location.StoreSignatureAndPosition(design, 30, -20, THoopCode.hcMiddleHoop);
+			Assert.True(location.ValidEmbroideryLocation(design));
+			Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(key);
 		}
 
 		[Fact]

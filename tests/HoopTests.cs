@@ -44,6 +44,18 @@ namespace EcOnPc.Tests
 			Assert.Equal(THoopCode.hcSmallHoop, manager.GetHoopCodeOfAttachedHoop());
 			Assert.Equal(THoopCode.hcSmallHoopFreeArm, manager.GetHoop(THoopCode.hcSmallHoop).HoopCode);
 			Assert.Equal(THoopCode.hcLargeHoop, manager.GetHoop(THoopCode.hcLargeHoop).HoopCode);
+			// no hoop holds code 4: the attached one stays
+			manager.SetAttachedHoop((THoopCode)4, TFreiarmCode.mcFreiarm);
+			Assert.Equal(THoopCode.hcSmallHoopFreeArm, manager.AttachedHoop.HoopCode);
+		}
+
+		[Fact]
+		public void AnAbsolutePositionIsVerifiedAgainstTheStoredOne()
+		{
+			Hoop hoop = new HoopManager().GetHoop(THoopCode.hcMiddleHoop);
+			Coordinate absolute = hoop.TranslateAbsoluteToCenterHoopCoordinate(hoop.CurrentPosition);
+			Assert.True(hoop.VerifyCurrentPositionAbsolute(absolute, new Coordinate(0, 0)));
+			Assert.False(hoop.VerifyCurrentPositionAbsolute(absolute + new Coordinate(10, 0), new Coordinate(0, 0)));
 		}
 
 		[Fact]

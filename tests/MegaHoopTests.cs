@@ -22,6 +22,7 @@ namespace EcOnPc.Tests
 			Assert.Equal("6", change.GetAttribute("hoopCode"));
 			Assert.Equal("900", change.GetAttribute("yPos"));
 			Assert.Equal("7", change.GetAttribute("nextHoopCode"));
+			Assert.Equal("10", change.GetAttribute("stitchIndex"));
 			gui.Events.Clear();
 			return gui;
 		}
