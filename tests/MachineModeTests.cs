@@ -133,25 +133,25 @@ namespace EcOnPc.Tests
 			using (FileStream machine = new FileStream(line.MachineEnd, FileMode.Open, FileAccess.Write, FileShare.ReadWrite, 1))
 			{
 				List<TPcExceptionType> exceptions = new List<TPcExceptionType>();
+				ManualResetEvent paused = new ManualResetEvent(false);
 				om1.OM1Command += delegate
 				{
 					int dat1 = 0, dat2 = 0;
 					TOptimaCmdId cmd;
 					while ((cmd = om1.GetNextOptimaEvent(ref dat1, ref dat2)) != TOptimaCmdId.ocnNotSet)
 						if (cmd == TOptimaCmdId.ocnPCException)
-							lock (exceptions)
-								exceptions.Add((TPcExceptionType)dat1);
+						{
+							exceptions.Add((TPcExceptionType)dat1);
+							if (dat1 == (int)TPcExceptionType.exSSPauseAutoContinue)
+								paused.Set();
+						}
 				};
 				Assert.True(om1.OM1Open(line.ProgramEnd));
 				Send(machine, Frame(42, TOptimaCmdId.ocnResetMainDrive, 40, (byte)TSMStatusID.psNeedleUp, 0),
 					Frame(42, TOptimaCmdId.ocnSetMainDriveBrake, 40, (byte)(TSMStatusID.psNeedleUp | TSMStatusID.psFreehand), 0));
-				for (int i = 0; i < 20 && !exceptions.Contains(TPcExceptionType.exSSPauseAutoContinue); i++)
-					Thread.Sleep(100);
-				lock (exceptions)
-				{
-					Assert.Contains(TPcExceptionType.exNeedleUp, exceptions);
-					Assert.Contains(TPcExceptionType.exFreeArmFlagChanged, exceptions);
-				}
+				Assert.True(paused.WaitOne(2000));
+				Assert.Contains(TPcExceptionType.exNeedleUp, exceptions);
+				Assert.Contains(TPcExceptionType.exFreeArmFlagChanged, exceptions);
 
 				// the brake frame raises its event on the receive thread while the request waits
 				Thread answer = new Thread(delegate ()
